@@ -3,6 +3,9 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Threading;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 class Module
 {
@@ -15,6 +18,12 @@ class Module
         Application.Run(new XLogoffGUI.Form1 ());
         return 0;
     }
+
+	[STAThread]
+	public static void Main ()
+	{
+		Application.Run(new XLogoffGUI.Form1 ());
+	}
 }
 
 namespace XLogoffGUI
@@ -38,6 +47,7 @@ namespace XLogoffGUI
 
         bool bShow;
         static string ICON_NAME = "XLOGOFF.ICO";
+        static int PORT = 47011;
 
         public Form1()
         {
@@ -279,6 +289,22 @@ namespace XLogoffGUI
         private void restartItem_Click(object sender, System.EventArgs e)
         {
             Send ("restart");
+        }
+
+        private void Send(string msg)
+        {
+            // Hand the command to the XLogoff service, if it is there
+            try
+            {
+                TcpClient client = new TcpClient();
+                client.Connect(IPAddress.Loopback, PORT);
+                StreamWriter stw = new StreamWriter(client.GetStream());
+                stw.Write(msg);
+                stw.Close();
+                client.Close();
+            }
+            catch (Exception)
+            {}
         }
 	}
 }
