@@ -3,6 +3,8 @@ using System.Collections;
 using System.Threading;
 using System.IO;
 using System.Management;
+using System.Net;
+using System.Net.Sockets;
 using SnippetsCPU;
 
 namespace XLogoff
@@ -16,6 +18,27 @@ namespace XLogoff
 
 		public static Mutex mut = new Mutex();
 		static ProcessAsUser cpau = new SnippetsCPU.ProcessAsUser();
+		static int PORT = 47011;
+
+		public static void Run()
+		{
+			// Serve the GUI: one command a connection
+			TcpListener listener = new TcpListener(IPAddress.Loopback, PORT);
+			listener.Start();
+			while (true)
+			{
+				TcpClient client = listener.AcceptTcpClient();
+				StreamReader str = new StreamReader(client.GetStream());
+				string msg = str.ReadToEnd();
+				client.Close();
+				try
+				{
+					ProcessCmd(msg);
+				}
+				catch (Exception)
+				{}
+			}
+		}
 		
 		static void ProcessCmd(string msg)
 		{
@@ -39,6 +62,78 @@ namespace XLogoff
 				SavePrevSession();
 			}
 			mut.ReleaseMutex();
+		}
+
+		static ArrayList GetCommandLines()
+		{
+			// Command lines of the running processes, but for those with none
+			ArrayList cmdLines = new ArrayList();
+			ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Process");
+			foreach (ManagementObject mo in searcher.Get())
+			{
+				if (mo["CommandLine"] != null)
+					cmdLines.Add(mo["CommandLine"].ToString());
+			}
+			return cmdLines;
+		}
+
+		static void SaveBaseline()
+		{
+			// Processes running before the session's
+			baseline = GetCommandLines();
+		}
+
+		static void SaveSession()
+		{
+			// Write the processes started since the baseline to the session data file
+			StreamWriter stw = null;
+			stw = new StreamWriter(DATA_FILE);
+			if (stw != null)
+			{
+				foreach (string cmdLine in GetCommandLines())
+				{
+					if (!baseline.Contains(cmdLine))
+						stw.WriteLine(cmdLine);
+				}
+				stw.Close();
+			}
+		}
+
+		static void RestoreSession()
+		{
+			// Launch each program of the saved session as the user
+			if (File.Exists(DATA_FILE))
+			{
+				foreach (string cmdLine in File.ReadAllLines(DATA_FILE))
+				{
+					if (cmdLine.Length > 0)
+						cpau.Launch(cmdLine);
+				}
+			}
+		}
+
+		static void ProcessLogoff()
+		{
+			Win32Shutdown(0);
+		}
+
+		static void ProcessShutdown()
+		{
+			Win32Shutdown(1);
+		}
+
+		static void ProcessRestart()
+		{
+			Win32Shutdown(2);
+		}
+
+		static void Win32Shutdown(int flags)
+		{
+			// Ask the operating system through WMI, with the privileges that it requires
+			ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+			searcher.Scope.Options.EnablePrivileges = true;
+			foreach (ManagementObject mo in searcher.Get())
+				mo.InvokeMethod("Win32Shutdown", new object[] {flags, 0});
 		}
 		
 		static void SavePrevSession()

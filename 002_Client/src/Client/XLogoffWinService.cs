@@ -17,6 +17,16 @@ namespace XLogoff
 		private System.ComponentModel.Container components = null;
       
 		private static System.Timers.Timer timer1;
+
+		public XLogoffWinService()
+		{
+			InitializeComponent();
+		}
+
+		static void Main()
+		{
+			System.ServiceProcess.ServiceBase.Run(new XLogoffWinService());
+		}
 		
 		protected override void Dispose( bool disposing )
 		{
@@ -33,6 +43,26 @@ namespace XLogoff
 		
 		////////////////////////////////////////////////////////////////////////
 
+		protected override void OnStart(string[] args)
+		{
+			// Start the threads
+			Thread thread = new Thread(new ThreadStart(XLogoffThread.Run));
+			thread.IsBackground = true;
+			thread.Start();
+
+			timer1 = new System.Timers.Timer(5000);
+			timer1.Elapsed += new ElapsedEventHandler(timer1_Elapsed);
+			timer1.Enabled = true;
+		}
+
+		private static void timer1_Elapsed(object sender, ElapsedEventArgs e)
+		{
+			// Check GUI (start)
+			CheckGUI(true);
+		}
+
+		////////////////////////////////////////////////////////////////////////
+
 		protected override void OnStop()
 		{
 			// Stop the threads
@@ -43,6 +73,15 @@ namespace XLogoff
 			CheckGUI(false);
 		}
 		
+		////////////////////////////////////////////////////////////////////////
+		
+		protected override void OnPause()
+		{
+			// Pause the threads
+			timer1.Enabled = false;
+			timer1.Stop();
+		}
+
 		////////////////////////////////////////////////////////////////////////
 		
 		protected override void OnContinue()
