@@ -202,8 +202,9 @@ public class XLogoffTests : IClassFixture<RunFolder>, IDisposable
 		{
 			Console.SetOut(stdout);
 		}
-		string request = "Win32Shutdown({0}, 0) requested; not carried out here\n";
-		Assert.Equal(string.Format(request, 0) + string.Format(request, 1) + string.Format(request, 2)
-			+ string.Format(request, 0) + string.Format(request, 1) + string.Format(request, 2), output.ToString());
+		string requests = "";
+		foreach (int flags in new int[] {0, 1, 2, 0, 1, 2})
+			requests += "Win32Shutdown(" + flags + ", 0) requested; not carried out here\n";
+		Assert.Equal(requests, output.ToString());
 	}
 }

@@ -71,8 +71,9 @@ namespace XLogoff
 			ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Process");
 			foreach (ManagementObject mo in searcher.Get())
 			{
-				if (mo["CommandLine"] != null)
-					cmdLines.Add(mo["CommandLine"].ToString());
+				object cmdLine = mo["CommandLine"];
+				if (cmdLine != null)
+					cmdLines.Add(cmdLine.ToString());
 			}
 			return cmdLines;
 		}
