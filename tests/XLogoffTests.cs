@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using XLogoff;
@@ -187,7 +189,15 @@ public class XLogoffTests : IClassFixture<RunFolder>, IDisposable
 		Console.SetOut(output);
 		try
 		{
+			// a command without the service's key is not carried out, and a client that sends nothing holds up no other
+			foreach (string msg in new string[] {"logoff", "\nlogoff"})
+			{
+				TcpClient stranger = new TcpClient("127.0.0.1", 47011);
+				stranger.GetStream().Write(Encoding.ASCII.GetBytes(msg), 0, msg.Length);
+				stranger.Close();
+			}
 			// with no session.dat, the restore on load fails, and the server goes on
+			using (TcpClient silent = new TcpClient("127.0.0.1", 47011))
 			using (Form1 form = Open())
 			{
 				DoubleClick(form);

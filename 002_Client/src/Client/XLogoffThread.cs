@@ -22,21 +22,27 @@ namespace XLogoff
 
 		public static void Run()
 		{
-			// Serve the GUI: one command a connection
+			// Serve the GUI: one command a connection, after the key that the GUI inherited from the service
+			string key = Environment.GetEnvironmentVariable("XLOGOFF_KEY");
 			TcpListener listener = new TcpListener(IPAddress.Loopback, PORT);
 			listener.Start();
 			while (true)
 			{
 				TcpClient client = listener.AcceptTcpClient();
-				StreamReader str = new StreamReader(client.GetStream());
-				string msg = str.ReadToEnd();
-				client.Close();
+				client.ReceiveTimeout = 2000;
 				try
 				{
-					ProcessCmd(msg);
+					StreamReader str = new StreamReader(client.GetStream());
+					bool known = key.Equals(str.ReadLine());
+					string msg = str.ReadToEnd();
+					client.Close();
+					if (known)
+						ProcessCmd(msg);
 				}
 				catch (Exception)
-				{}
+				{
+					client.Close();
+				}
 			}
 		}
 		

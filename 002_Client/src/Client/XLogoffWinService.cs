@@ -5,6 +5,7 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
 using System.Management;
+using System.Security.Cryptography;
 using SnippetsCPU;
 
 namespace XLogoff
@@ -45,6 +46,11 @@ namespace XLogoff
 
 		protected override void OnStart(string[] args)
 		{
+			// A new key for the server to know the GUI's commands: the GUI that the service starts inherits it
+			byte[] key = new byte[16];
+			new RNGCryptoServiceProvider().GetBytes(key);
+			Environment.SetEnvironmentVariable("XLOGOFF_KEY", Convert.ToBase64String(key));
+
 			// Start the threads
 			Thread thread = new Thread(new ThreadStart(XLogoffThread.Run));
 			thread.IsBackground = true;

@@ -299,6 +299,7 @@ namespace XLogoffGUI
                 TcpClient client = new TcpClient();
                 client.Connect(IPAddress.Loopback, PORT);
                 StreamWriter stw = new StreamWriter(client.GetStream());
+                stw.WriteLine(Environment.GetEnvironmentVariable("XLOGOFF_KEY"));
                 stw.Write(msg);
                 stw.Close();
                 client.Close();
