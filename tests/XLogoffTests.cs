@@ -164,11 +164,13 @@ public class XLogoffTests : IClassFixture<RunFolder>, IDisposable
 	public void SessionOptionsSaveClearAndKeep()
 	{
 		Process.Start("sleep", "293"); // running before the restore
+		WaitFor(() => Running("sleep 293").Count == 1);
 		File.WriteAllText("session.dat", "sleep 295\n");
 		using (Form1 form = Open())
 		{
 			WaitFor(() => Running("sleep 295").Count == 1);
 			Process.Start("sleep", "294");
+			WaitFor(() => Running("sleep 294").Count == 1); // until it shows its own command line, not the forked test host's
 			DoubleClick(form);
 			((RadioButton)Field(form, "saveCurrentRadioBtn")).PerformClick();
 			WaitFor(() => File.ReadAllText("session.dat").Contains("sleep 294\n"));
